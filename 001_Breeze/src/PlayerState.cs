@@ -1,0 +1,12 @@
+namespace Breeze
+{
+    public enum PlayerState
+    {
+        Idle,
+        WaitingForTutorial,
+        LockedAtStart,
+        Playing,
+        Dead,
+        LevelComplete
+    }
+}
