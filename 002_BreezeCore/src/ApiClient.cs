@@ -361,6 +361,32 @@ public sealed partial class ApiClient(AppEnvironment environment, ITokenStore to
     }
 
     /// <summary>
+    /// Trade a sign-in's parameters, or a refresh token, for a new pair at the auth host's token
+    /// endpoint. Nothing is stored here: the caller decides whether the pair still belongs.
+    /// </summary>
+    public async Task<TokenPair> ExchangeAsync(IReadOnlyDictionary<string, string> fields)
+    {
+        var form = new Dictionary<string, string>(fields) { ["client_id"] = Environment.ClientId };
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(Environment.AuthBase, "oauth/token"));
+        request.Content = new StringContent(Form(form), Encoding.UTF8, "application/x-www-form-urlencoded");
+        request.Headers.Add("X-Breeze-Client", AppEnvironment.ClientHeader);
+        var (data, status) = await SendRawAsync(request);
+        if (status is < 200 or >= 300) throw ServerError(status, data);
+        try
+        {
+            var answer = JsonSerializer.Deserialize<TokenAnswer>(data, Json.Options)
+                ?? throw new DecodingException("empty");
+            return new TokenPair(answer.AccessToken, answer.RefreshToken,
+                DateTimeOffset.UtcNow.AddSeconds(answer.ExpiresIn));
+        }
+        catch (JsonException e)
+        { throw new DecodingException(e.Message); }
+    }
+
+    /// <summary>The token endpoint's answer, without the API's envelope.</summary>
+    private sealed record TokenAnswer(string AccessToken, string RefreshToken, int ExpiresIn, string? TokenType);
+
+    /// <summary>
     /// Let go of this session with nothing asked of the server and nothing broadcast — used when
     /// signing in discovers an earlier installation that was never removed, so the two cannot
     /// race each other.

@@ -379,7 +379,7 @@ public sealed class AppModel : ObservableObject
         try
         {
             await api.SendAsync<AccountDeleted>("DELETE", "me",
-                new() { ["confirm"] = true });
+                new Dictionary<string, object?> { ["confirm"] = true });
         }
         catch (Exception e)
         {
@@ -768,7 +768,7 @@ public sealed class AppModel : ObservableObject
                 // Only the last group hides its footer, and only while more pages remain, since
                 // those pages may hold more entries from that same day.
                 return new EntryDay(key, label, day.Sum(e => e.Minutes) + timing, day,
-                    showsFooter: NextCursor == null || key != order[^1]);
+                    Complete: NextCursor == null || key != order[^1]);
             }).ToList();
         }
     }
@@ -1835,7 +1835,7 @@ public sealed class AppModel : ObservableObject
         while (items.Count < shown && cursor is { } pending)
         {
             var page = await Quietly(api.GetAsync<AddedList>(
-                "my/cards", new() { ["after"] = pending }));
+                "my/cards", new Dictionary<string, string> { ["after"] = pending }));
             if (page == null) break;
             items.AddRange(page.Items);
             cursor = page.NextCursor;
@@ -1862,7 +1862,7 @@ public sealed class AppModel : ObservableObject
         {
             var session = api.Generation;
             var page = await Quietly(api.GetAsync<AddedList>("my/cards",
-                new() { ["after"] = cursor }));
+                new Dictionary<string, string> { ["after"] = cursor }));
             if (page == null)
             {
                 if (IsCurrent(session)) AddedMoreFailed = true;

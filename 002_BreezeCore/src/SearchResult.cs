@@ -59,3 +59,10 @@ public sealed record SearchResult
         public string? Name { get; init; }
     }
 }
+
+/// <summary>A run of a hit's title or snippet; <see cref="Highlight"/> marks the part that matched the query.</summary>
+public sealed record TextRun
+{
+    public string Text { get; init; } = "";
+    public bool? Highlight { get; init; }
+}
