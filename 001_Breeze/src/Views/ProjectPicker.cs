@@ -45,7 +45,7 @@ internal sealed class ProjectPicker : Picker
     private int? ChosenId => kind switch
     {
         PickerKind.TimeProject => Model.TimeDraft.ProjectId,
-        PickerKind.TimerProject => Model.Running.FirstOrDefault(e => e.Id == timerId)?.Project?.Id,
+        PickerKind.RunningProject => Model.Running.FirstOrDefault(e => e.Id == timerId)?.Project?.Id,
         PickerKind.EntryProject => Model.EntryDraft?.ProjectId,
         _ => Model.Draft.ProjectId,
     };
@@ -69,7 +69,7 @@ internal sealed class ProjectPicker : Picker
         }
         // A card draft gets no Recent section, so its list starts straight with the grouped
         // projects.
-        var recent = kind != PickerKind.CardProject ? Model.RecentProjects : (IReadOnlyList<Project>)[];
+        var recent = kind != PickerKind.TaskProject ? Model.RecentProjects : (IReadOnlyList<Project>)[];
         var sections = Model.ProjectSections;
         // flat follows the row order, so Enter picks the first recent project, or the first
         // grouped one when there are none.
@@ -104,7 +104,7 @@ internal sealed class ProjectPicker : Picker
         switch (kind)
         {
             case PickerKind.TimeProject: Model.SetTimeProject(project); break;
-            case PickerKind.TimerProject:
+            case PickerKind.RunningProject:
                 if (Model.Running.FirstOrDefault(e => e.Id == timerId) is { } timer)
                     _ = Model.SetRunningAsync(timer, project); break;
             case PickerKind.EntryProject: Model.SetEntryProject(project); break;

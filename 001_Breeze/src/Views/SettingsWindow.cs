@@ -422,7 +422,7 @@ internal sealed class SettingsWindow : Window
     private UIElement Tabs()
     {
         var rows = new StackPanel { Spacing = 2 };
-        foreach (Side tab in new[] { Side.Board, Side.Insights, Side.Account })
+        foreach (Side tab in new[] { Side.Time, Side.Tasks, Side.Inbox })
         {
             var toggle = new ToggleSwitch { OnContent = Sides.Title(tab), OffContent = Sides.Title(tab), IsOn = model.IsShown(tab) };
 

@@ -44,7 +44,7 @@ internal sealed class TaskPicker : Picker
 
     private int? ProjectId => kind switch
     {
-        PickerKind.TimerTask => Model.Running.FirstOrDefault(e => e.Id == timerId)?.Project?.Id,
+        PickerKind.RunningTask => Model.Running.FirstOrDefault(e => e.Id == timerId)?.Project?.Id,
         PickerKind.EntryTask => Model.EntryDraft?.ProjectId,
         _ => Model.TimeDraft.ProjectId,
     };
@@ -132,7 +132,7 @@ internal sealed class TaskPicker : Picker
     {
         switch (kind)
         {
-            case PickerKind.TimerTask:
+            case PickerKind.RunningTask:
                 if (Model.Running.FirstOrDefault(e => e.Id == timerId) is { } timer) _ = Model.SetRunningAsync(timer, task); break;
             case PickerKind.EntryTask: Model.SetEntryTask(task); break;
             default: Model.SetTimeTask(task); break;

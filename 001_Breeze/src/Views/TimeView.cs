@@ -425,9 +425,9 @@ internal sealed class TimeView : SideView
     {
         if (failed)
         {
-            var text = Ui.Text("Load More", 14, brush: Theme.AccentText);
+            var text = Ui.Text("Load More", 14, color: Theme.AccentText);
             text.HorizontalAlignment = HorizontalAlignment.Center;
-            return Ui.Item(text, load, columnSpacing: 6);
+            return Ui.Item(text, load, 6);
         }
         return Ui.HeadingItem(new ProgressRing
         {
@@ -450,9 +450,9 @@ internal sealed class TimeView : SideView
         grid.Children.Add(Ui.At(
             entry.Project == null ? Ui.EmptyDot(8) : Ui.Dot(Theme.HexBrush(project?.ColorText), 8), 0));
         grid.Children.Add(Ui.At(Ui.Column(0,
-            Ui.Text(entry.Title, 14, wrap: TextWrapping.NoWrap),
-            Ui.Text(place, 12, brush: needsTask ? Theme.Warning : Theme.Secondary,
-                wrap: TextWrapping.NoWrap)), 1));
+            Ui.Text(entry.Title, 14, wrap: false),
+            Ui.Text(place, 12, color: needsTask ? Theme.Warning : Theme.Secondary,
+                wrap: false)), 1));
 
         Action? tick = null;
         ListViewItem item;
@@ -522,17 +522,17 @@ internal sealed class TimeView : SideView
         // Running entries can only be stopped and are not edited from this menu. Finished entries
         // can be continued only with the right to track time. Delete is always offered.
         if (entry.IsRunning)
-            menu.Items.Add(Ui.MenuItem("Stop", () => Model.StopAsync(entry), icon: "\uE71A"));
+            menu.Items.Add(Ui.MenuItem("Stop", () => Model.StopAsync(entry), glyph: "\uE71A"));
         else if (Model.CanTrackTime)
-            menu.Items.Add(Ui.MenuItem("Continue", () => Model.ContinueEntryAsync(entry), icon: "\uE768"));
+            menu.Items.Add(Ui.MenuItem("Continue", () => Model.ContinueEntryAsync(entry), glyph: "\uE768"));
         if (!entry.IsRunning)
             menu.Items.Add(Ui.MenuItem("Edit", () => Model.OpenEntry(entry.Id)));
         if (entry.Card != null)
-            menu.Items.Add(Ui.MenuItem("Open Task in Breeze", () => Model.OpenTask(entry), icon: "\uE8A7"));
+            menu.Items.Add(Ui.MenuItem("Open Task in Breeze", () => Model.OpenTask(entry), glyph: "\uE8A7"));
         menu.Items.Add(new MenuFlyoutSeparator());
         // Delete only marks the entry. The dialog appears when AskAboutDelete runs on the next
         // Refresh.
-        menu.Items.Add(Ui.MenuItem("Delete", () => Model.EntryToDelete = entry, icon: "\uE74D"));
+        menu.Items.Add(Ui.MenuItem("Delete", () => Model.EntryToDelete = entry, glyph: "\uE74D"));
         return menu;
     }
 
@@ -625,7 +625,7 @@ internal sealed class TimeView : SideView
         // too soon.
         card.Loaded += (_, _) => noteBox.Focus(FocusState.Programmatic);
 
-        var item = Ui.Item(card, null, columnSpacing: 4);
+        var item = Ui.Item(card, null, 4);
         item.Padding = new(0, 4, 0, 4);
         // The tick updates only the running clock and does nothing for a finished entry.
         return (item, () =>
