@@ -30,6 +30,8 @@ public abstract class ServerTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await server.DisposeAsync();
 
+    protected Task StopServerAsync() => server.StopAsync();
+
     protected AppModel NewModel() =>
         new(Environment, new Preferences(new MemorySettings()), Tokens, new BrowserDouble(Environment), Platform);
 

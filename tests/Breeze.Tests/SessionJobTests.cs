@@ -95,6 +95,22 @@ public class SessionJobTests : ServerTests
     }
 
     [Fact]
+    public async Task AnUnreachableServiceKeepsTheSessionAndSaysSo()
+    {
+        await SignInAsync();
+        await StopServerAsync();
+        await Model.RefreshAllAsync();
+        Assert.Equal(AuthState.SignedIn, Model.Auth);
+        Assert.NotNull(Tokens.Load());
+        Assert.Equal(new OfflineException().Message, Model.Problem);
+        Assert.Equal(4, Model.Entries.Count);
+
+        await Model.LoadMoreEntriesAsync();
+        Assert.True(Model.EntriesMoreFailed);
+        Assert.Equal(4, Model.Entries.Count);
+    }
+
+    [Fact]
     public async Task ACancelledSignInLeavesNoProblem()
     {
         var model = new AppModel(Environment, new Preferences(new MemorySettings()), Tokens, new WaitingSignIn(), Platform);

@@ -13,7 +13,7 @@ internal sealed class InboxView : SideView
     readonly KeyedList list;
     readonly SelectorBar filter = new();
     readonly Grid empty = new() { IsHitTestVisible = false };
-    bool updating;
+    bool updating, loaded;
 
     public InboxView(PanelRoot root) : base(root)
     {
@@ -44,8 +44,12 @@ internal sealed class InboxView : SideView
 
     public override void Refresh()
     {
-        // Shown for the first time: the first page.
-        if (!Model.InboxLoaded && !Model.InboxFailed && Model.Inbox.Count == 0) _ = Model.LoadInboxAsync();
+        // Each time the inbox is opened, its first page is read again.
+        if (!loaded)
+        {
+            loaded = true;
+            _ = Model.LoadInboxAsync();
+        }
         updating = true;
         filter.SelectedItem = filter.Items.FirstOrDefault(i => Equals(i.Tag, Model.InboxFilter));
         updating = false;
@@ -60,7 +64,7 @@ internal sealed class InboxView : SideView
             }));
         list.Commit();
 
-        var state = Model.InboxFailed ? ("\uE783", "The inbox did not load", "Check your connection; it loads again when you come back.")
+        var state = Model.InboxFailed ? ("\uE783", "The inbox did not load", "Check your connection; it loads again when you come back to the inbox.")
             : Model.InboxLoaded && Model.Inbox.Count == 0 ? ("\uE8FB", Model.InboxFilter == InboxFilter.Unread ? "Nothing unread" : "No notifications", (string?)null)
             : default;
         empty.Children.Clear();
@@ -97,5 +101,9 @@ internal sealed class InboxView : SideView
         return row;
     }
 
-    public override void Detach() => list.Reset();
+    public override void Detach()
+    {
+        loaded = false;
+        list.Reset();
+    }
 }
