@@ -12,7 +12,13 @@ namespace BreezeServer;
 
 public static class Server
 {
-    public static void Main(string[] args) => Build(args).Run();
+    public static void Main(string[] args)
+    {
+        var app = Build(args);
+        app.Start();
+        Console.WriteLine($"Breeze stand-in listening on {string.Join(", ", app.Urls)}");
+        app.WaitForShutdown();
+    }
 
     /// <summary>The server, ready to start; tests start it on a free loopback port.</summary>
     public static WebApplication Build(string[] args)
