@@ -79,7 +79,7 @@ internal sealed class SearchView : SideView
     public override void Refresh()
     {
         queryTie.Show(query, Model.SearchQuery);
-        types.Set(Model.SearchTypes.Count == 0 ? "All" : string.Join(", ", Types.Where(t => Model.SearchTypes.Contains(t.Item1)).Select(t => t.Item2)), "All");
+        types.Set(Model.SearchTypes.Count == 0 ? null : string.Join(", ", Types.Where(t => Model.SearchTypes.Contains(t.Item1)).Select(t => t.Item2)), "All");
         if (Key != searched) _ = SearchAsync(300);
 
         foreach (var result in results)

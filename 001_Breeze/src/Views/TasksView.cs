@@ -23,6 +23,7 @@ internal sealed class TasksView : SideView
     readonly Ui.Choice estimate = new("Estimate", "\uE916");
     readonly Ui.Choice color = new("Colour");
     readonly StackPanel custom = new() { Spacing = 8 };
+    readonly List<Ui.Choice> customChoices = [];
     readonly StackPanel chips = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
     readonly Button add;
     readonly TextBlock problem = Ui.Problem("");
@@ -145,17 +146,17 @@ internal sealed class TasksView : SideView
         {
             customKey = key;
             custom.Children.Clear();
+            customChoices.Clear();
             foreach (var field in fields)
             {
                 var choice = new Ui.Choice(field.Name);
-                choice.Button.Tag = choice;
                 Root.Attach(PickerKind.Custom, choice.Button, field);
                 custom.Children.Add(choice.Button);
+                customChoices.Add(choice);
             }
         }
         for (var i = 0; i < fields.Count; i++)
-            if (custom.Children[i] is Button { Tag: Ui.Choice choice })
-                choice.Set(draft.CustomValues.GetValueOrDefault(fields[i].Id) is { Length: > 0 } value ? value : null, fields[i].Name);
+            customChoices[i].Set(draft.CustomValues.GetValueOrDefault(fields[i].Id) is { Length: > 0 } value ? value : null, fields[i].Name);
     }
 
     string? Names(IEnumerable<int> ids)
