@@ -60,6 +60,7 @@ internal sealed class App : Application, IXamlMetadataProvider
 
         panel = new PanelWindow(model);
         messages = new MessageWindow();
+        messages.DisplayChanged += panel.OnDisplayChanged;
         tray = new TrayIcon(messages);
         tray.Clicked += panel.Toggle;
         tray.SettingsChosen += ShowSettings;

@@ -91,7 +91,7 @@ internal sealed class InboxView : SideView
             Ui.PlaceText(place)).At(2));
         var toggle = item.Marked ? "Mark as unread" : "Mark as read";
         grid.Children.Add(Ui.Subtle(item.Marked ? "\uE715" : "\uE8C3", toggle, () => Model.SetReadAsync(item, !item.Marked)).At(3));
-        var row = Ui.Item(grid, () => Model.OpenAsync(item));
+        var row = Ui.Item(grid, (System.Action)(() => _ = Model.OpenAsync(item)));
         var menu = new MenuFlyout();
         menu.Items.Add(Ui.MenuItem("Open in Breeze", () => Model.OpenAsync(item), glyph: "\uE8A7"));
         menu.Items.Add(Ui.MenuItem(toggle, () => Model.SetReadAsync(item, !item.Marked)));

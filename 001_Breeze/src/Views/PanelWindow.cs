@@ -2,7 +2,7 @@
  * The panel that opens from the tray: PanelRoot while signed in, Sign in and Create account while
  * signed out, Cancel while the browser sign-in waits, and the model's problem above it all. While
  * it is shown it moves Model.Now each second and reads the time list again every thirty seconds.
- * Closing or leaving it hides it; the app lives on in the tray.
+ * Closing or leaving it hides it and sends what was typed; the app lives on in the tray.
  */
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
@@ -95,6 +95,13 @@ internal sealed class PanelWindow : Window
         hiddenAt = DateTimeOffset.Now;
         clock.Stop();
         AppWindow.Hide();
+        _ = model.SaveTypedAsync();
+    }
+
+    /// <summary>While shown, takes its place beside the tray again after the display, its scale or the work area changed.</summary>
+    public void OnDisplayChanged()
+    {
+        if (AppWindow.IsVisible) Place();
     }
 
     public void Toggle()

@@ -178,7 +178,7 @@ internal sealed class TasksView : SideView
         if (Model.Added.Count > 0)
             list.Add("heading", "Added", () => Ui.HeadingItem(Ui.SectionHeading("Added")));
         foreach (var card in Model.Added)
-            list.Add($"card-{card.Id}", card, () => CardRow(card));
+            list.Add($"card-{card.Id}", (card, Model.JustAddedId == card.Id), () => CardRow(card));
         if (Model.AddedCursor != null)
             list.Add($"more-{Model.Added.Count}", Model.AddedMoreFailed,
                 () => TimeView.MoreRow(Model.AddedMoreFailed, () =>
@@ -198,6 +198,8 @@ internal sealed class TasksView : SideView
         var copy = Ui.Subtle("\uE71B", "Copy link", () => Model.CopyLink(card));
         grid.Children.Add(copy.At(1));
         var item = Ui.Item(grid, () => Model.Open(card));
+        // The card the last add created or patched is marked.
+        if (Model.JustAddedId == card.Id) item.Background = Theme.AccentSoft;
         var menu = new MenuFlyout();
         menu.Items.Add(Ui.MenuItem("Open in Breeze", () => Model.Open(card), glyph: "\uE8A7"));
         menu.Items.Add(Ui.MenuItem("Copy link", () => Model.CopyLink(card), glyph: "\uE71B"));

@@ -627,10 +627,16 @@ internal sealed class TimeView : SideView
 
         var item = Ui.Item(card, null, 4);
         item.Padding = new(0, 4, 0, 4);
-        // The tick updates only the running clock and does nothing for a finished entry.
+        // The tick, run on every commit, fills the project, task and day from the current draft and
+        // updates the running clock.
         return (item, () =>
         {
             if (clock != null) clock.Text = Durations.Clock(Model.ElapsedSeconds(entry));
+            if (Model.EntryDraft is not { } d) return;
+            var project = Model.FindProject(d.ProjectId);
+            projectChoice.Set(project?.Name, "Choose a project", Theme.HexBrush(project?.ColorText), project != null);
+            taskChoice.Set(d.Task?.Name, "Choose a task");
+            if (dayButton != null) dayButton.Content = Ui.DayName(d.Day);
         });
     }
 
