@@ -95,12 +95,12 @@ internal sealed class SearchView : SideView
 
     ListViewItem Row(SearchResult result)
     {
-        var title = new TextBlock { FontSize = 14, TextTrimming = TextTrimming.CharacterEllipsis };
+        var title = Ui.Text("", 14);
         Runs(title, result.Title, result.Label ?? result.Type);
         var lines = Ui.Column(2, title, Ui.PlaceText(result.Place ?? []));
         if (result.Snippet is { Count: > 0 } snippet)
         {
-            var text = new TextBlock { FontSize = 12, Foreground = Theme.Secondary, TextWrapping = TextWrapping.WrapWholeWords, MaxLines = 2 };
+            var text = Ui.Text("", 12, color: Theme.Secondary, lines: 2);
             Runs(text, snippet, "");
             lines.Children.Add(text);
         }

@@ -57,23 +57,16 @@ internal sealed class TasksView : SideView
 
         add = Ui.Accent("Add task", "\uE710", () => Model.AddTaskAsync());
 
-        listView.Header = new Border
-        {
-            Margin = new(12, 8, 12, 4),
-            Padding = new(12),
-            CornerRadius = new(8),
-            Background = Theme.Band,
-            BorderBrush = Theme.BandEdge,
-            BorderThickness = new(1),
-            Child = Ui.Column(8,
-                name, description,
-                Pair(project.Button, stage.Button), swimlane.Button,
-                Pair(assign.Button, subscribe.Button),
-                Pair(dates.Button, status.Button),
-                Pair(tags.Button, estimate.Button),
-                Pair(color.Button, new Border()),
-                custom, chips, add, problem),
-        };
+        var form = TimeView.Card(Ui.Column(8,
+            name, description,
+            TimeView.Pair(project.Button, stage.Button), swimlane.Button,
+            TimeView.Pair(assign.Button, subscribe.Button),
+            TimeView.Pair(dates.Button, status.Button),
+            TimeView.Pair(tags.Button, estimate.Button),
+            TimeView.Pair(color.Button, new Border()),
+            custom, chips, add, problem));
+        form.Margin = new(12, 8, 12, 4);
+        listView.Header = form;
         LoadWhenNear(listView,
             () => Model.AddedCursor != null && !Model.AddedLoadingMore && !Model.AddedMoreFailed,
             Model.LoadMoreAddedAsync);
@@ -81,14 +74,6 @@ internal sealed class TasksView : SideView
     }
 
     public override Control? MainField => name;
-
-    static Grid Pair(FrameworkElement left, FrameworkElement right)
-    {
-        var grid = Ui.Columns(8, "*", "*");
-        grid.Children.Add(left.At(0));
-        grid.Children.Add(right.At(1));
-        return grid;
-    }
 
     public override void Refresh()
     {

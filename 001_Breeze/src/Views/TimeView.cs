@@ -186,7 +186,7 @@ internal sealed class TimeView : SideView
     // The field the user comes here to write in, when the form is on screen.
     public override Control? MainField => Model.PrimaryTimer == null && Model.CanTrackTime ? note : null;
 
-    static Border Card(UIElement content) => new()
+    internal static Border Card(UIElement content) => new()
     {
         Child = content,
         Padding = new(12),
@@ -196,7 +196,7 @@ internal sealed class TimeView : SideView
         BorderThickness = new(1),
     };
 
-    static Grid Pair(UIElement left, UIElement right)
+    internal static Grid Pair(UIElement left, UIElement right)
     {
         var grid = Ui.Columns(8, "*", "*");
         grid.Children.Add(Ui.At((FrameworkElement)left, 0));
