@@ -816,7 +816,7 @@ namespace Breeze
                         {
                             this.Kill(false);
 
-                            return false;
+                            return true;
                         }
                     }
                 }

@@ -214,6 +214,7 @@ namespace Breeze
             else
             {
                 tutorialOverlay.Activate();
+                fadeDirection = FadeDirection.FadeIn;
                 tutorialOverlay.FadeIn(InterpolationMethod.Linear, TimeSpan.FromSeconds(0.2f));
                 note.Text = tutorialNote;
                 note.Center(0, 0, Game.Project.RenderResolution.Width, 1, true, false);
@@ -281,6 +282,7 @@ namespace Breeze
         {
             if (tutorialOverlay.Enabled)
             {
+                fadeDirection = FadeDirection.FadeOut;
                 tutorialOverlay.FadeOut(InterpolationMethod.Linear, TimeSpan.FromSeconds(0.5));
             }
         }

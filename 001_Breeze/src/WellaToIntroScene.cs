@@ -119,6 +119,7 @@ namespace Breeze
                     {
                         pad.Flush();
                         TransitionOut();
+                        break;
                     }
             }
 
@@ -141,7 +142,7 @@ namespace Breeze
                     this["City"].OffsetAll(movement);
                     break;
                 case State.Waiting:
-                    waitTime += gameTime.ElapsedRealTime.Milliseconds;
+                    waitTime += (int)gameTime.ElapsedRealTime.TotalMilliseconds;
                     if (waitTime > waitUntil && !Game.IsTransitionActive)
                     {
                         TransitionOut();

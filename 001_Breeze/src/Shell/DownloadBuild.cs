@@ -120,7 +120,7 @@ internal static class DownloadBuild
             // yields null.
             foreach (var name in entries?.GetSubKeyNames() ?? [])
             {
-                using var associations = entries!.OpenSubKey($@"{name}\Capabilties\UrlAssociations");
+                using var associations = entries!.OpenSubKey($@"{name}\Capabilities\UrlAssociations");
                 if (associations?.GetValue(Scheme) is not null) { return name; }
             }
         }

@@ -53,9 +53,9 @@ internal sealed class ProjectPicker : Picker
     public override void Refresh()
     {
         var query = search.Text.Trim();
-        var drawnKey = $"{query}|{ChosenId}";
-        // Skips the rebuild unless the trimmed query or the chosen project changed, so repeated
-        // Refresh calls leave the current rows alone.
+        var drawnKey = $"{query}|{ChosenId}|{string.Join(",", Model.Projects.Select(p => $"{p.Id}:{p.Name}:{p.ColorText}"))}";
+        // Skips the rebuild unless the trimmed query, the chosen project or the projects themselves
+        // changed, so repeated Refresh calls leave the current rows alone.
         if (drawnKey == drawn) return;
         drawn = drawnKey;
 

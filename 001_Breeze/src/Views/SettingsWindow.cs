@@ -375,8 +375,9 @@ internal sealed class SettingsWindow : Window
             }
             catch (Exception e)
             {
-                // On failure the toggle is left where the user put it.
+                // On failure the toggle goes back to the state that is actually in place.
                 Log.Write($"login start: {e.Message}");
+                await Read();
             }
         }
 
