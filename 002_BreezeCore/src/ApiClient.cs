@@ -117,6 +117,9 @@ public sealed partial class ApiClient(AppEnvironment environment, ITokenStore to
             // All other failures keep the status and whatever error text the body carries.
             throw ServerError(status, data);
         }
+        // A 204 carries no body: a type that accepts a null data gets null, any other fails to
+        // decode below.
+        if (status == 204 && default(T) is null) return default!;
 
         try
         {

@@ -32,8 +32,8 @@ public abstract class ServerTests : IAsyncLifetime
 
     protected Task StopServerAsync() => server.StopAsync();
 
-    protected AppModel NewModel() =>
-        new(Environment, new Preferences(new MemorySettings()), Tokens, new BrowserDouble(Environment), Platform);
+    protected AppModel NewModel(HttpMessageHandler? handler = null) =>
+        new(Environment, new Preferences(new MemorySettings()), Tokens, new BrowserDouble(Environment), Platform, handler);
 
     protected async Task SignInAsync()
     {
@@ -71,6 +71,18 @@ public sealed class BrowserDouble(AppEnvironment environment) : ISignIn
             ["code_verifier"] = pkce.Verifier,
             ["redirect_uri"] = AppEnvironment.RedirectUri,
         };
+    }
+}
+
+/// <summary>Passes requests on to the stand-in and answers those to a path ending in <paramref name="path"/> with 204 and no body, as a server may.</summary>
+public sealed class NoContent(string path) : DelegatingHandler(new HttpClientHandler())
+{
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+    {
+        var answer = await base.SendAsync(request, cancel);
+        if (!request.RequestUri!.AbsolutePath.EndsWith(path)) return answer;
+        answer.Dispose();
+        return new(System.Net.HttpStatusCode.NoContent);
     }
 }
 

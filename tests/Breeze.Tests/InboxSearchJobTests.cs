@@ -43,6 +43,16 @@ public class InboxSearchJobTests : ServerTests
         Assert.Equal(0, Model.UnreadCount);
         await Model.RefreshUnreadCountAsync();
         Assert.Equal(0, Model.UnreadCount);
+
+        // A server that answers the mark with 204 and no body has still marked everything.
+        await Model.SetReadAsync(Model.Inbox[0], false);
+        var quiet = NewModel(new NoContent("notifications/mark_all"));
+        await quiet.StartAsync();
+        await quiet.LoadInboxAsync();
+        await quiet.MarkAllReadAsync();
+        Assert.Null(quiet.Problem);
+        Assert.All(quiet.Inbox, n => Assert.True(n.Marked));
+        Assert.Equal(0, quiet.UnreadCount);
     }
 
     [Fact]
