@@ -46,7 +46,7 @@ internal static class DebugDriver
     public static List<string> Split(string line)
     {
         // Example: a "b c" "" gives a, b c and an empty string, and x"y z"w gives xy zw.
-        var lines = new List<string>();
+        var arguments = new List<string>();
         var current = new StringBuilder();
         var quoted = false;
         var have = false;
@@ -57,14 +57,14 @@ internal static class DebugDriver
             if (c == '"') { quoted = !quoted; have = true; continue; }
             if (char.IsWhiteSpace(c) && !quoted)
             {
-                if (have || current.Length > 0) lines.Add(current.ToString());
+                if (have || current.Length > 0) arguments.Add(current.ToString());
                 current.Clear();
                 have = false;
                 continue;
             }
             current.Append(c);
         }
-        if (have || current.Length > 0) lines.Add(current.ToString());
-        return lines;
+        if (have || current.Length > 0) arguments.Add(current.ToString());
+        return arguments;
     }
 }

@@ -28,7 +28,7 @@ internal static class DownloadBuild
     /// Uri.Scheme yields the part before the colon, pm.breeze.windows, which is used for
     /// registering, unregistering and every registry lookup.
     /// </summary>
-    private static string Scheme => new Uri("pm.breeze.windows://oauth/callback").Scheme;
+    private static string Scheme => new Uri(AppEnvironment.RedirectUri).Scheme;
     private static string Icon => Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
 
     /// <summary>

@@ -301,10 +301,10 @@ internal static class Theme
             return Windows.UI.Color.FromArgb(255, (byte)parts[0], (byte)parts[1], (byte)parts[2]);
         }
         // The leading hash is optional, so 4285f4 and #4285f4 parse the same.
-        var text2 = text.StartsWith('#') ? text[1..] : text;
+        var digits = text.StartsWith('#') ? text[1..] : text;
         // Only the six-digit form is accepted; three- or eight-digit hex gives null.
-        if (text2.Length != 6) return null;
-        if (!uint.TryParse(text2, System.Globalization.NumberStyles.HexNumber,
+        if (digits.Length != 6) return null;
+        if (!uint.TryParse(digits, System.Globalization.NumberStyles.HexNumber,
                            System.Globalization.CultureInfo.InvariantCulture, out var v)) return null;
         // For #4285f4 the value 0x4285F4 splits into red 0x42, green 0x85 and blue 0xF4.
         return Windows.UI.Color.FromArgb(255, (byte)(v >> 16), (byte)(v >> 8), (byte)v);
