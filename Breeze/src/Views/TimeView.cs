@@ -311,7 +311,7 @@ internal sealed class TimeView : SideView
 
         if (formHost.Child != timeCard) formHost.Child = timeCard;
         var draft = Model.TimeDraft;
-        var ourProject = Model.TimeProject;
+        var timeProject = Model.TimeProject;
 
         // The draft's values are pushed into the boxes through the ties, so text the user is
         // typing is not overwritten.
@@ -319,10 +319,10 @@ internal sealed class TimeView : SideView
         timeTie.Show(time, draft.TimeText);
         billable.IsChecked = draft.Billable;
         this.project.Set(
-            ourProject?.Name,
+            timeProject?.Name,
             "Choose a project",
-            Theme.HexBrush(ourProject?.ColorText),
-            ourProject != null);
+            Theme.HexBrush(timeProject?.ColorText),
+            timeProject != null);
         this.task.Set(draft.Task?.Name, "Choose a task");
         day.Content = Ui.DayName(draft.Day);
         AutomationProperties.SetName(day, $"Day: {Ui.DayName(draft.Day)}");
