@@ -863,22 +863,22 @@ public sealed class AppModel : ObservableObject
             if (answer.Entry is { IsRunning: false } stopped)
             {
                 Running = Running.Where(e => e.Id != stopped.Id).ToList();
-                var lists = Entries.ToList();
+                var list = Entries.ToList();
                 // An entry already listed is replaced in place; otherwise the stopped entry is
                 // inserted.
-                var existing = lists.FindIndex(e => e.Id == stopped.Id);
+                var existing = list.FindIndex(e => e.Id == stopped.Id);
                 if (existing >= 0)
                 {
-                    lists[existing] = stopped;
+                    list[existing] = stopped;
                 }
                 else
                 {
                     // Not listed yet: it goes in at the first dated entry.
-                    var logged = lists.FindIndex(e => e.LoggedDate != null);
+                    var logged = list.FindIndex(e => e.LoggedDate != null);
                     // If no entry has a date, the stopped entry is added at the end of the list.
-                    lists.Insert(logged >= 0 ? logged : lists.Count, stopped);
+                    list.Insert(logged >= 0 ? logged : list.Count, stopped);
                 }
-                Entries = lists;
+                Entries = list;
             }
             await RefreshTimeAsync();
         });
@@ -1294,7 +1294,7 @@ public sealed class AppModel : ObservableObject
                 if (entry.Project?.Id is { } id && !ids.Contains(id)) ids.Add(id);
                 if (ids.Count == 3) break;
             }
-            return ids.Select(id => FindProject((int?)id)).OfType<Project>().ToList();
+            return ids.Select(id => FindProject(id)).OfType<Project>().ToList();
         }
     }
 
@@ -1693,15 +1693,15 @@ public sealed class AppModel : ObservableObject
                 new() { ["user_ids"] = form.AssigneeIds.Order().ToList() }))
             draft.Sent = draft.Sent.SetItem("people", people);
         // A known tag keeps its color, a new one is grey.
-        var ids = form.TagNames.Order(StringComparer.Ordinal).ToList();
+        var names = form.TagNames.Order(StringComparer.Ordinal).ToList();
         // The tag names were sorted ordinally above, so the same set of tags always gives the same
         // key.
-        var tags = string.Join(",", ids);
+        var tags = string.Join(",", names);
         if (FieldChanged("tags", tags))
         {
             // The color is taken from the team tag with exactly the same name; any other name is
             // sent as grey.
-            var bodies = ids.Select(n => new Dictionary<string, object?>
+            var bodies = names.Select(n => new Dictionary<string, object?>
             {
                 ["name"] = n, ["color"] = Tags.FirstOrDefault(t => t.Name == n)?.Color ?? "grey"
             }).ToList();

@@ -130,7 +130,7 @@ public static class Durations
 
 		// A bare integer is read as minutes, so "90" gives 90.
 		return int.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var minutes) && minutes >= 0
-			? (double)minutes
+			? minutes
 			: null;
 	}
 }
