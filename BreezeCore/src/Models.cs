@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Breeze.Core;
 
 /// <summary>
-/// Response of <see cref="ProductiveApiClient.AddCardAsync"/>: the card just
+/// Response of <see cref="AppModel.AddTaskAsync"/>: the card just
 /// created. Capture <see cref="Id"/>; later <c>add_card</c> calls can set
 /// <c>above_card_id</c> to this value to keep the new card directly above it.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed record CreatedCard
 }
 
 /// <summary>
-/// Response of <see cref="ProductiveApiClient.AddedAsync"/>: cards the agent
+/// Response of <see cref="AppModel.LoadMoreAddedAsync"/>: cards the agent
 /// added within the window, newest first.
 /// </summary>
 public sealed record AddedList
@@ -47,7 +47,7 @@ public sealed record ItemsPage<T>
 	public required List<T> Items { get; init; }
 }
 
-/// <summary>Response of <see cref="ProductiveApiClient.DeletedAsync"/>: always <c>deleted: true</c>; a non-2xx response throws <see cref="ProductiveApiException"/> instead.</summary>
+/// <summary>Response of <see cref="AppModel.DeleteAccountAsync"/>: always <c>deleted: true</c>; a non-2xx response throws <see cref="ApiException"/> instead.</summary>
 public sealed record AccountDeleted
 {
 	/// <summary>Always true on success (the account is gone).</summary>
@@ -55,16 +55,16 @@ public sealed record AccountDeleted
 	public bool Deleted { get; init; }
 }
 
-/// <summary>Response of <see cref="ProductiveApiClient.DeleteAnswerAsync"/>.</summary>
+/// <summary>Response of <see cref="AppModel.DeleteAsync"/>.</summary>
 public sealed record DeletedAnswer
 {
-	/// <summary>The id of the deleted answer.</summary>
+	/// <summary>The id of the deleted time entry.</summary>
 	[JsonPropertyName("id")]
 	public required int Id { get; init; }
 }
 
 /// <summary>
-/// A card as returned by <see cref="ProductiveApiClient.BoardAsync"/>.
+/// A card as returned by <see cref="AppModel.LoadTasksAsync"/>.
 /// </summary>
 public sealed record BoardCard
 {
@@ -86,7 +86,7 @@ public sealed record BoardCard
 }
 
 /// <summary>
-/// Response of <see cref="ProductiveApiClient.BoardAsync"/>: the agent's cards,
+/// Response of <see cref="AppModel.LoadTasksAsync"/>: the agent's cards,
 /// grouped by lane (stage).
 /// </summary>
 public sealed record Board
