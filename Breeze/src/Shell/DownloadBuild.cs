@@ -25,10 +25,10 @@ internal static class DownloadBuild
     /// </summary>
     private const string Entries = @"Software\Microsoft\WindowsAppRuntimeApplications";
     /// <summary>
-    /// Uri.Scheme yields the part before the colon, pm.breeze.windows, which is used for
-    /// registering, unregistering and every registry lookup.
+    /// The link's scheme, pm.breeze.windows, which is used for registering, unregistering and every
+    /// registry lookup.
     /// </summary>
-    private static string Scheme => new Uri(AppEnvironment.RedirectUri).Scheme;
+    private static string Scheme => AppEnvironment.CallbackScheme;
     private static string Icon => Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
 
     /// <summary>
